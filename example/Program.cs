@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using Connection.USB.Driver;
 using ElnoNia.Class;
 using ElnoNia.SendMessage;
@@ -29,3 +30,21 @@ Console.WriteLine($"userIDWrite: {ok}");
 (ok, reply) = monitor.SendMessage(ToCommand.userInfoRead());
 UserInfo user = (UserInfo)reply.Data;
 Console.WriteLine($"userInfoRead: {ok} user '{user.UserID}', firmware {user.FMVersion}, protocol {user.ProtocolID}");
+
+// A remote measurement: the monitor pushes its statuses, then the result, to OnReceived.
+using ManualResetEventSlim done = new ManualResetEventSlim();
+monitor.OnReceived += command =>
+{
+    if (command.Data is Remote_Measurement_Status status)
+        Console.WriteLine($"  status: countdown {status.Countdown} of {status.TotalMeasurementTime}");
+    else if (command.Data is MData_Measurement result)
+    {
+        Console.WriteLine($"  result: {result.Time:yyyy-MM-dd HH:mm} {result.Systole}/{result.DiaStole} mmHg, MAP {result.MAP}, HR {result.Hr}, measurement {result.History_Measurement_Times}");
+        done.Set();
+    }
+};
+(ok, reply) = monitor.SendMessage(ToCommand.StartRemoteMeasurement(0));
+Console.WriteLine($"StartRemoteMeasurement: {ok}");
+done.Wait(5000);
+(ok, reply) = monitor.SendMessage(ToCommand.StopRemoteMeasurement());
+Console.WriteLine($"StopRemoteMeasurement: {ok}");

@@ -297,7 +297,8 @@ namespace ElnoNia
                     if (PrivateFunction.ChecksumOK(new List<byte>(byteToregister)))
                     {
                         Check_Anti_BLE_DisconnectionCommand(this.messageReceiced.ToArray());
-                        this.command = ReceiveMessage.Resolve(this.messageReceiced.ToArray());
+                        this.command = ReceiveMessage.Resolve(byteToregister);
+                        this.CallOnReceived(this.command);
                         this.messageReceiced.Clear();
                         messageLength = 0;
                         ResolveEvent.Set();
