@@ -645,7 +645,7 @@ namespace ElnoNia
 
                     SendPressureFrequently29 sendPressureFrequently29 = new SendPressureFrequently29
                     {
-                        Pressure = message[5] * 256 + message[6] + message[7] / 10,
+                        Pressure = message[5] * 256 + message[6] + message[7] / 10d,
                         status = message1
                     };
 
@@ -688,7 +688,7 @@ namespace ElnoNia
                 case Enum.Command.SoftwareResetForAPIDemo:
                     SoftwareRest2FGETSET Test2FValue = new SoftwareRest2FGETSET
                     {
-                        reply2f = message[0]
+                        reply2f = message[5]
                     };
 
                     command.Data = Test2FValue;
