@@ -241,7 +241,8 @@ namespace ElnoNia
             }
 
             // A chunk starting with 'M' is kept only if 'B' follows or the 'M' stands alone, since
-            // its partner may arrive in the next chunk.
+            // its partner may arrive in the next chunk. Into an empty buffer, a chunk with no
+            // frame start is not kept.
             if (this.messageLength == 0 && EffectiveByte[0] == Header)
             {
                 if (EffectiveByte.Length > 1)
@@ -252,7 +253,7 @@ namespace ElnoNia
                 else
                     this.messageReceiced.AddRange(EffectiveByte);
             }
-            else
+            else if (this.messageLength != 0 || this.messageReceiced.Count != 0)
                 this.messageReceiced.AddRange(EffectiveByte); //儲存有效資料到cache
 
             this.CallOnReceivedRaw(EffectiveByte);

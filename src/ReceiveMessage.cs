@@ -313,10 +313,10 @@ namespace ElnoNia
                     userInfo.FMVersion = FMVersionSB.ToString().Replace('\0', ' ').TrimEnd();
 
                     // A zero month in byte 39 gives a DateTime whose ticks equal the local UTC
-                    // offset; at UTC+8 that is 0001-01-01 08:00. Otherwise bytes 38 to 40 are the
-                    // year offset from 2000, the month and the day.
+                    // offset, or 0 west of UTC; at UTC+8 that is 0001-01-01 08:00. Otherwise bytes
+                    // 38 to 40 are the year offset from 2000, the month and the day.
                     if (message[39] == 0)
-                        userInfo.FMDate = new DateTime(TimeZoneInfo.Local.GetUtcOffset(System.DateTime.Now).Ticks);
+                        userInfo.FMDate = new DateTime(Math.Max(0, TimeZoneInfo.Local.GetUtcOffset(System.DateTime.Now).Ticks));
                     else
                         userInfo.FMDate = new DateTime(2000 + message[38], message[39], message[40]);
 
@@ -367,9 +367,9 @@ namespace ElnoNia
                     }
                     DeviceIDRead.ID = DeviceIDSB.ToString().ToUpper();
                     DeviceIDRead.ConnectType = (ConnectType)message[12];
-                    // Bytes 14, 15 and 16 are weighted 4096, 256 and 1. For example, 1, 2 and 3
-                    // give 4611.
-                    DeviceIDRead.Mea_times = message[14] * 256 * 16 + message[15] * 256 + message[16];
+                    // Bytes 14, 15 and 16 are a big-endian count. For example, 1, 2 and 3 give
+                    // 66051.
+                    DeviceIDRead.Mea_times = message[14] * 256 * 256 + message[15] * 256 + message[16];
 
                     for (int i = 0; i < 5; i++)
                     {

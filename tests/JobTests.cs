@@ -146,6 +146,21 @@ namespace ElnoNia.Tests
             Assert.Equal(("patient-7", "105", 300, "V1.2.3", (arrhythmiaDisplay)1), (user.UserID, user.FMVersion, user.MaxMemory, user.ProtocolID, user.arrhythmiaDisplay));
             Assert.Equal(new DateTime(2025, 6, 30), user.FMDate.DateTime);
             Assert.Equal((true, false, true, 3.7f), (user.CBP, user.Afib, user.IHB, user.BatteryVoltage));
+
+            // An unset firmware date read west of UTC.
+            device.FirmwareDate = null;
+            string zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "America/New_York");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                Assert.Equal(1, ((UserInfo)Send(ToCommand.userInfoRead()).Data).FMDate.Year);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
         }
 
         [Fact]

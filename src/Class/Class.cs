@@ -150,6 +150,10 @@ namespace ElnoNia.Class
                                     return true;
             return false;
         }
+        public override int GetHashCode()
+        {
+            return HashCode.Combine(AUS_HI_infPressure, HI_infPressure, SoftSWSET1, RestTime, IntervalTime, AutoMeasureNumber);
+        }
     }
     #endregion
 

@@ -68,7 +68,7 @@ namespace ElnoNia.Class
         }
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return Func_Set1.GetHashCode();
         }
     }
 }

@@ -73,7 +73,10 @@ namespace Monitor
         public string SerialNumber { get; set; } = "";
         public string UserId { get; set; } = "";
         public string FirmwareVersion { get; set; } = "";
-        public DateTime FirmwareDate { get; set; }
+        /// <summary>
+        /// Null for a date that was never set, sent as zeros.
+        /// </summary>
+        public DateTime? FirmwareDate { get; set; }
         public int MaxMemory { get; set; }
         public bool Cbp { get; set; }
         public bool Afib { get; set; }
@@ -135,7 +138,7 @@ namespace Monitor
                     return Frame(cmd, 0);
                 case 0x05:
                     return Frame(cmd, Text(UserId, 30).Concat(Text(FirmwareVersion, 3)).Concat(new byte[] {
-                        (byte)(FirmwareDate.Year - 2000), (byte)FirmwareDate.Month, (byte)FirmwareDate.Day,
+                        (byte)(FirmwareDate?.Year - 2000 ?? 0), (byte)(FirmwareDate?.Month ?? 0), (byte)(FirmwareDate?.Day ?? 0),
                         (byte)(MaxMemory >> 8), (byte)MaxMemory, (byte)((Ihb ? 1 : 0) | (Afib ? 2 : 0) | (Cbp ? 4 : 0)),
                         BatteryVoltage, ProtocolVersion, ProtocolPatch, Arrhythmia }).ToArray());
                 case 0x06:
@@ -149,7 +152,7 @@ namespace Monitor
                 case 0x0B:
                     byte[] counters = ErrorCounters.SelectMany(c => new byte[] { (byte)(c >> 8), (byte)c, 0 }).ToArray();
                     return Frame(cmd, new byte[] { 0 }.Concat(DeviceId).Concat(new byte[] { ConnectType, 0,
-                        (byte)(MeasurementCount >> 12), (byte)((MeasurementCount >> 8) & 0x0F), (byte)MeasurementCount, 0 }).Concat(counters).ToArray());
+                        (byte)(MeasurementCount >> 16), (byte)(MeasurementCount >> 8), (byte)MeasurementCount, 0 }).Concat(counters).ToArray());
                 case 0x0C:
                     if (clock == null)
                         return Frame(cmd, Failure, 0, 0, 0, 0, 0, 0);
