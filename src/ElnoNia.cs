@@ -283,9 +283,9 @@ namespace ElnoNia
                 {
                     // More bytes than one frame: the first frame is checked on its own and the
                     // surplus is fed in again.
-                    byte[] byteToregister = new byte[messageLength + 4];
-                    List<byte> NextCMD = new List<byte>();
-                    Array.Copy(this.messageReceiced.ToArray(), byteToregister, messageLength + 4);
+                    byte[] firstFrame = new byte[messageLength + 4];
+                    List<byte> NextReport = new List<byte>();
+                    Array.Copy(this.messageReceiced.ToArray(), firstFrame, messageLength + 4);
 
 
                     byte[] OverByte = new byte[messageReceiced.Count - (messageLength + 4)];
@@ -293,12 +293,12 @@ namespace ElnoNia
 
                     // The surplus gets a {0, length} prefix, so it has the layout GetEffectiveByte
                     // strips, where byte 1 is the length.
-                    NextCMD.AddRange(new byte[] { 0, (byte)OverByte.Length });
-                    NextCMD.AddRange(OverByte);
-                    if (PrivateFunction.ChecksumOK(new List<byte>(byteToregister)))
+                    NextReport.AddRange(new byte[] { 0, (byte)OverByte.Length });
+                    NextReport.AddRange(OverByte);
+                    if (PrivateFunction.ChecksumOK(new List<byte>(firstFrame)))
                     {
                         Check_Anti_BLE_DisconnectionCommand(this.messageReceiced.ToArray());
-                        this.command = ReceiveMessage.Resolve(byteToregister);
+                        this.command = ReceiveMessage.Resolve(firstFrame);
                         this.CallOnReceived(this.command);
                         this.messageReceiced.Clear();
                         messageLength = 0;
@@ -312,10 +312,10 @@ namespace ElnoNia
 
                     // The surplus is fed in again only if it contains an 'M'; otherwise it is
                     // discarded.
-                    if (NextCMD.IndexOf(Header) != -1)
+                    if (NextReport.IndexOf(Header) != -1)
                     {
                         messageReceiced.Clear();
-                        this.ReceivedMessage(NextCMD.ToArray());
+                        this.ReceivedMessage(NextReport.ToArray());
                     }
                 }
 

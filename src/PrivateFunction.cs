@@ -26,9 +26,9 @@ namespace ElnoNia
             if (length < 2)
                 return false;
 
-            byte[] LastData = new byte[length - 2];
-            byteList.CopyTo(0, LastData, 0, length - 2);
-            int sum = LastData.Sum(x => (int)x);
+            byte[] Body = new byte[length - 2];
+            byteList.CopyTo(0, Body, 0, length - 2);
+            int sum = Body.Sum(x => (int)x);
 
             // The last two bytes must equal, big-endian, the sum of all earlier bytes modulo
             // 65536. Lists shorter than two bytes always fail.

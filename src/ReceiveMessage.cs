@@ -250,18 +250,18 @@ namespace ElnoNia
                     };
                     // Raw and calibrated samples are separated by the marker 15 FE 0A 0D. If the
                     // marker is not found, both lists stay as the Data constructor made them.
-                    int times = GlobalFunction.SearchArrayByArray(message, new byte[] { 0x15, 0xFE, 0x0A, 0x0D });
-                    if (times != -1)
+                    int markerIndex = GlobalFunction.SearchArrayByArray(message, new byte[] { 0x15, 0xFE, 0x0A, 0x0D });
+                    if (markerIndex != -1)
                     {
                         //Raw Data
-                        for (int i = 6; i < times; i += 2)
+                        for (int i = 6; i < markerIndex; i += 2)
                         {
                             // Raw samples are 16-bit big-endian pairs, starting at byte 6 and
                             // running up to the marker.
                             data.CBPData.Add(message[i] * 256 + message[i + 1]);
                         }
                         //Cal Data
-                        for (int i = times + 4; i < message.Length - 2; i += 2)
+                        for (int i = markerIndex + 4; i < message.Length - 2; i += 2)
                         {
                             // Calibrated samples start after the 4-byte marker and stop before the
                             // last two bytes.
@@ -449,9 +449,9 @@ namespace ElnoNia
                     break;
                 case Enum.Command.MeasurementResults:
                     int History_Measurement_Times = Convert.ToInt32((message[6].ToString("X2") + message[7].ToString("X2")), 16);
-                    // With index0 fixed at 1, the loop runs exactly once, for the single record at
-                    // byte 12.
-                    int index0 = 1;
+                    // With recordCount fixed at 1, the loop runs exactly once, for the single record
+                    // at byte 12.
+                    int recordCount = 1;
                     // The header here is 12 bytes as well: bytes 6-7 are the history count, 8-9
                     // the current count, and byte 10 the averaging flag.
                     int Current_Measurement_Times = message[8] * 256 + message[9];
@@ -461,7 +461,7 @@ namespace ElnoNia
                     BitArray hourPart0 = new BitArray(5);
                     BitArray minutePart0 = new BitArray(6);
 
-                    for (int i = 12; i < 15 * index0 + 12; i += 15)
+                    for (int i = 12; i < 15 * recordCount + 12; i += 15)
                     {
                         var timeDataTemp = new BitArray(new byte[] { message[i + 4], message[i + 5], message[i + 6], message[i + 7] });
                         #region 累計測量結果部分
@@ -594,51 +594,51 @@ namespace ElnoNia
                     command.Data = (DataFormat)message[5];
                     break;
                 case Enum.Command.SendPressureValue:
-                    string message1 = "";
-                    message1 += $"\nDevice mode:";
+                    string statusText = "";
+                    statusText += $"\nDevice mode:";
                     // Byte 8 is a bit field, and each bit appends one line to the text. Bits 3 and
                     // 4 fall back to "N/A", and bit 7 gives "N/A" either way.
                     if ((message[8] & 0x01) > 0)
-                        message1 += "Calibration mode\n";
+                        statusText += "Calibration mode\n";
                     else
-                        message1 += "measurement mode\n";
-                    message1 += $"Pump state:";
+                        statusText += "measurement mode\n";
+                    statusText += $"Pump state:";
                     if ((message[8] & 0x02) > 0)
-                        message1 += "Pump on\n";
+                        statusText += "Pump on\n";
                     else
-                        message1 += "Pump off\n";
+                        statusText += "Pump off\n";
 
                     if ((message[8] & 0x04) > 0)
-                        message1 += $"Valve close\n";
+                        statusText += $"Valve close\n";
                     else
-                        message1 += $"Valve open \n";
+                        statusText += $"Valve open \n";
 
 
 
                     if ((message[8] & 0x08) > 0)
-                        message1 += $"In deflation\n";
+                        statusText += $"In deflation\n";
                     else
-                        message1 += $"N/A\n";
+                        statusText += $"N/A\n";
 
                     if ((message[8] & 0x10) > 0)
-                        message1 += $"In CBP measurement\n";
+                        statusText += $"In CBP measurement\n";
                     else
-                        message1 += $"N/A\n";
+                        statusText += $"N/A\n";
 
                     if ((message[8] & 0x20) > 0)
-                        message1 += $"In leakage test\n";
+                        statusText += $"In leakage test\n";
                     else
-                        message1 += $"normal state\n";
+                        statusText += $"normal state\n";
 
                     if ((message[8] & 0x40) > 0)
-                        message1 += $"In deflation test\n";
+                        statusText += $"In deflation test\n";
                     else
-                        message1 += $"normal state\n";
+                        statusText += $"normal state\n";
 
                     if ((message[8] & 0x80) > 0)
-                        message1 += $"N/A\n";
+                        statusText += $"N/A\n";
                     else
-                        message1 += $"N/A\n";
+                        statusText += $"N/A\n";
 
 
 
@@ -646,22 +646,22 @@ namespace ElnoNia
                     SendPressureFrequently29 sendPressureFrequently29 = new SendPressureFrequently29
                     {
                         Pressure = message[5] * 256 + message[6] + message[7] / 10d,
-                        status = message1
+                        status = statusText
                     };
 
                     command.Data = sendPressureFrequently29;
                     break;
 
                 case Enum.Command.ControlPneumaticsInCalibration:
-                    string message2 = "";
-                    message2 += $"\nPump Control";
-                    message2 += $"\nValve Control";
+                    string controlText = "";
+                    controlText += $"\nPump Control";
+                    controlText += $"\nValve Control";
 
                     ControlP2B controlP2BValue = new ControlP2B
                     {
                         valve2b = message[6],
                         pump2b = message[5],
-                        controlp2bvalue = message2
+                        controlp2bvalue = controlText
                     };
 
                     command.Data = controlP2BValue;

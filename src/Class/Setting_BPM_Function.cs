@@ -30,12 +30,12 @@ namespace ElnoNia.Class
             Fun_SEL_AutoTest, Fun_SEL_Bluetooth, Fun_SEL_UnitKpa, Fun_SEL_RS232
         };
 
-        private byte Convert(bool[] BItst)
+        private byte Convert(bool[] Bits)
         {
             byte[] Fun = new byte[1];
             // BitArray copies element 0 into the lowest bit of the byte, so the eight entries fill
             // exactly one byte.
-            new BitArray(BItst).CopyTo(Fun, 0);
+            new BitArray(Bits).CopyTo(Fun, 0);
             return Fun[0];
         }
 
@@ -56,15 +56,15 @@ namespace ElnoNia.Class
 
         public override bool Equals(object obj)
         {
-            Setting_BPM_Function Data = obj as Setting_BPM_Function;
+            Setting_BPM_Function item = obj as Setting_BPM_Function;
 
-            if (Data == null)
+            if (item == null)
             {
                 return false;
             }
 
             // Two settings are equal whenever their eight switches pack to the same byte.
-            return Data.Func_Set1.Equals(Func_Set1);
+            return item.Func_Set1.Equals(Func_Set1);
         }
         public override int GetHashCode()
         {

@@ -32,14 +32,14 @@ namespace ElnoNia.SendMessage
         }
         public static Connection.Class.Message dataRead(int index, DataFormat format)
         {
-            List<byte> byteCreat = new List<byte>(10);
-            byteCreat.AddRange(new byte[] { 0x4D, 0xFF, 0x00, 0x06, 0x01 });
+            List<byte> messageContent = new List<byte>(10);
+            messageContent.AddRange(new byte[] { 0x4D, 0xFF, 0x00, 0x06, 0x01 });
             // The record index is sent as big-endian 16 bits, so 0 to 65535; e.g. 300 becomes
             // 0x01, 0x2C.
-            byteCreat.AddRange(new byte[] { (byte)(index / 256), (byte)(index % 256) });
-            byteCreat.Add((byte)format);
-            byteCreat.AddRange(PrivateFunction.GetChecksum(byteCreat.ToArray()));
-            return new Connection.Class.Message(0x01, new[] { byteCreat.ToArray() });
+            messageContent.AddRange(new byte[] { (byte)(index / 256), (byte)(index % 256) });
+            messageContent.Add((byte)format);
+            messageContent.AddRange(PrivateFunction.GetChecksum(messageContent.ToArray()));
+            return new Connection.Class.Message(0x01, new[] { messageContent.ToArray() });
         }
         public static Connection.Class.Message dataReadAll()
         {
