@@ -51,10 +51,10 @@ namespace ElnoNia
                 case Enum.Command.dataClear:
                     return 15 * 1000;
 
-                // Result is preset to a command carrying 0x26, the stop command's own code, and
-                // the wait is only 100 ms.
+                // Result is preset to a command carrying the stop command's own code, and the wait
+                // is only 100 ms.
                 case Enum.Command.StopRemoteMeasurement:
-                    Result = new Connection.Class.Command() { CMD = 0x26 };
+                    Result = new Connection.Class.Command() { CMD = (byte)Enum.Command.StopRemoteMeasurement };
                     return 100;
             }
             return base.GetTimeout(Command, ref Result);
@@ -62,7 +62,7 @@ namespace ElnoNia
 
 
         public override Variable Variable => _Variable;
-        readonly Variable _Variable = new Variable(Connection.USB.BaudRate.BaudRate115200, 1241, 46420, new Variable.BLE_Information("WatchBP Office", "65520", "65521", "65522", 20));
+        readonly Variable _Variable = new Variable(Connection.USB.BaudRate.BaudRate115200, 1241, 46420, new Variable.BLE_Information(BLEName, "65520", "65521", "65522", 20));
 
 
 
@@ -94,12 +94,12 @@ namespace ElnoNia
                 {
                     if (Result != null && Result.CMD == message.Command)
                         return (true, Result);
-                    else if (Result != null && Result.CMD == (byte)0xAA)
+                    else if (Result != null && Result.CMD == 0xAA)
                     {
                         // The Data of a 0xAA reply is expected to be a List<MDataWithFormulaMAP>;
                         // any other type makes this cast throw.
                         List<MDataWithFormulaMAP> mDatas = (List<MDataWithFormulaMAP>)Result.Data;
-                        if (mDatas.Count == 0 && message.Command == (byte)0x00)
+                        if (mDatas.Count == 0 && message.Command == (byte)Enum.Command.dataReadALL)
                         {
                             {
                                 Result.CMD = message.Command;

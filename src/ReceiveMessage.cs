@@ -25,15 +25,15 @@ namespace ElnoNia
                 CMD = message[4],//指令裡的CMD要與命令類型的CMD一致否則無法判斷接收到的是何種訊息包
             };
             //失敗的情況
-            if (message[5] == 0x91 && message.Length == 8)
-                command.CMD = 0x91;
+            if (message[5] == (byte)Enum.Command.NACK && message.Length == 8)
+                command.CMD = (byte)Enum.Command.NACK;
             // These overrides run in order, and a later match wins. An 8-byte reply with 0x91 in
             // byte 5 is reported as 0x91. When byte 4 is 0x0F, byte 5 chooses between 0x0F (for
             // 0x00) and 0x1F (for 0x01).
-            if (message[4] == 0x0F && message[5] == 0x00)
-                command.CMD = 0x0F;
-            if (message[4] == 0x0F && message[5] == 0x01)
-                command.CMD = 0x1F;
+            if (message[4] == (byte)Enum.Command.deviceSNRead && message[5] == 0x00)
+                command.CMD = (byte)Enum.Command.deviceSNRead;
+            if (message[4] == (byte)Enum.Command.deviceSNRead && message[5] == 0x01)
+                command.CMD = (byte)Enum.Command.deviceSNWrite;
             //是甚麼命令
             switch ((Enum.Command)command.CMD)
             {
@@ -387,7 +387,7 @@ namespace ElnoNia
                     // An 8-byte reply with 0x91 was already redirected to 0x91 above, so this
                     // covers longer failure replies. Otherwise bytes 6 to 11 are the year offset
                     // from 2000, month, day, hour, minute and second.
-                    if (message[5] == 0x91)
+                    if (message[5] == (byte)Enum.Command.NACK)
                         dt = new DateTime(1, 1, 1, 0, 0, 0, DateTimeKind.Utc);
                     else
                         dt = new DateTime(2000 + message[6], message[7], message[8], message[9], message[10], message[11]);

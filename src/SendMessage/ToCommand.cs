@@ -20,15 +20,15 @@ namespace ElnoNia.SendMessage
         {
             // Fixed frames carry a precomputed checksum as their last byte. Changing any other
             // byte means recomputing it with PrivateFunction.GetChecksum.
-            return new Connection.Class.Message(0x04, new[] { new byte[] { 0x4D, 0xFF, 0x00, 0x03, 0x04, 0x01, 0x53 } });
+            return new Connection.Class.Message((byte)Command.bluetoothDisconnect, new[] { new byte[] { 0x4D, 0xFF, 0x00, 0x03, 0x04, 0x01, 0x53 } });
         }
         public static Connection.Class.Message bluetoothnameRead()
         {
-            return new Connection.Class.Message(0x13, new[] { new byte[] { 0x4D, 0xFF, 0x00, 0x03, 0x13, 0x01, 0x62 } });
+            return new Connection.Class.Message((byte)Command.bluetoothnameRead, new[] { new byte[] { 0x4D, 0xFF, 0x00, 0x03, 0x13, 0x01, 0x62 } });
         }
         public static Connection.Class.Message dataClear()
         {
-            return new Connection.Class.Message(0x03, new[] { new byte[] { 0x4D, 0xFF, 0x00, 0x03, 0x03, 0x01, 0x52 } });
+            return new Connection.Class.Message((byte)Command.dataClear, new[] { new byte[] { 0x4D, 0xFF, 0x00, 0x03, 0x03, 0x01, 0x52 } });
         }
         public static Connection.Class.Message dataRead(int index, DataFormat format)
         {
@@ -39,11 +39,11 @@ namespace ElnoNia.SendMessage
             messageContent.AddRange(new byte[] { (byte)(index / 256), (byte)(index % 256) });
             messageContent.Add((byte)format);
             messageContent.AddRange(PrivateFunction.GetChecksum(messageContent.ToArray()));
-            return new Connection.Class.Message(0x01, new[] { messageContent.ToArray() });
+            return new Connection.Class.Message((byte)Command.dataRead, new[] { messageContent.ToArray() });
         }
         public static Connection.Class.Message dataReadAll()
         {
-            return new Connection.Class.Message(0x00, new[] { new byte[] { 0x4D, 0xFF, 0x00, 0x03, 0x00, 0x01, 0x4F } });
+            return new Connection.Class.Message((byte)Command.dataReadALL, new[] { new byte[] { 0x4D, 0xFF, 0x00, 0x03, 0x00, 0x01, 0x4F } });
         }
         public static Connection.Class.Message dataReadAllWithFormulaMAP()
         {
@@ -53,19 +53,19 @@ namespace ElnoNia.SendMessage
         }
         public static Connection.Class.Message deviceIDRead()
         {
-            return new Connection.Class.Message(0x0B, new[] { new byte[] { 0x4D, 0xFF, 0x00, 0x03, 0x0B, 0x01, 0x5A } });
+            return new Connection.Class.Message((byte)Command.deviceIDRead, new[] { new byte[] { 0x4D, 0xFF, 0x00, 0x03, 0x0B, 0x01, 0x5A } });
         }
         public static Connection.Class.Message deviceSNRead()
         {
-            return new Connection.Class.Message(0x0F, new[] { new byte[] { 0x4D, 0xFF, 0x00, 0x04, 0x0F, 0x00, 0x01, 0x5F } });
+            return new Connection.Class.Message((byte)Command.deviceSNRead, new[] { new byte[] { 0x4D, 0xFF, 0x00, 0x04, 0x0F, 0x00, 0x01, 0x5F } });
         }
         public static Connection.Class.Message settingRead_BPM()
         {
-            return new Connection.Class.Message(0x07, new[] { new byte[] { 0x4D, 0xFF, 0x00, 0x03, 0x07, 0x01, 0x56 } });
+            return new Connection.Class.Message((byte)Command.settingRead_BPM, new[] { new byte[] { 0x4D, 0xFF, 0x00, 0x03, 0x07, 0x01, 0x56 } });
         }
         public static Connection.Class.Message settingRead_BPM_Function()
         {
-            return new Connection.Class.Message(0x10, new[] { new byte[] { 0x4D, 0xFF, 0x00, 0x03, 0x10, 0x01, 0x5F } });
+            return new Connection.Class.Message((byte)Command.settingRead_BPM_Function, new[] { new byte[] { 0x4D, 0xFF, 0x00, 0x03, 0x10, 0x01, 0x5F } });
         }
         public static Connection.Class.Message settingWrite_BPM(Setting_BPM setting)
         {
@@ -81,23 +81,23 @@ namespace ElnoNia.SendMessage
             // above fill 19.
             messageContent.AddRange(new byte[20 - messageContent.Count]);
             messageContent.AddRange(PrivateFunction.GetChecksum(messageContent));
-            return new Connection.Class.Message(0x08, new[] { messageContent.ToArray() });
+            return new Connection.Class.Message((byte)Command.settingWrite_BPM, new[] { messageContent.ToArray() });
         }
         public static Connection.Class.Message StartRemoteMeasurement(DataFormat dataFormat)
         {
             List<byte> messageContent = new List<byte>(8);
             messageContent.AddRange(new byte[] { 0x4D, 0xFF, 0x00, 0x04, 0x25 ,(byte)dataFormat});
             messageContent.AddRange(PrivateFunction.GetChecksum(messageContent.ToArray()));
-            return new Connection.Class.Message(0x25, new[] { messageContent.ToArray() });
+            return new Connection.Class.Message((byte)Command.StartRemoteMeasurement, new[] { messageContent.ToArray() });
         }
         public static Connection.Class.Message StopRemoteMeasurement()
         {
-            return new Connection.Class.Message(0x26, new[] { new byte[] { 0x4D, 0xFF, 0x00, 0x03, 0x26, 0x01, 0x75} });
+            return new Connection.Class.Message((byte)Command.StopRemoteMeasurement, new[] { new byte[] { 0x4D, 0xFF, 0x00, 0x03, 0x26, 0x01, 0x75} });
         }
 
         public static Connection.Class.Message timeRead()
         {
-            return new Connection.Class.Message(0x0C, new[] { new byte[] { 0x4D, 0xFF, 0x00, 0x03, 0x0C, 0x01, 0x5B } });
+            return new Connection.Class.Message((byte)Command.timeRead, new[] { new byte[] { 0x4D, 0xFF, 0x00, 0x03, 0x0C, 0x01, 0x5B } });
         }
         public static Connection.Class.Message timeWrite(DateTime dateTime)
         {
@@ -113,7 +113,7 @@ namespace ElnoNia.SendMessage
             messageContent.Add((byte)(dateTime.Second));
 
             messageContent.AddRange(PrivateFunction.GetChecksum(messageContent));
-            return new Connection.Class.Message(0x0D, new[] { messageContent.ToArray() });
+            return new Connection.Class.Message((byte)Command.timeWrite, new[] { messageContent.ToArray() });
         }
         public static Connection.Class.Message userIDWrite(string ID)
         {
@@ -125,11 +125,11 @@ namespace ElnoNia.SendMessage
             messageContent.AddRange(Encoding.ASCII.GetBytes(ID));
             messageContent.AddRange(new byte[30 - ID.Count()]);
             messageContent.AddRange(PrivateFunction.GetChecksum(messageContent));
-            return new Connection.Class.Message(0x06, new[] { messageContent.ToArray() });
+            return new Connection.Class.Message((byte)Command.userIDWrite, new[] { messageContent.ToArray() });
         }
         public static Connection.Class.Message userInfoRead()
         {
-            return new Connection.Class.Message(0x05, new[] { new byte[] { 0x4D, 0xFF, 0x00, 0x03, 0x05, 0x01, 0x54 } });
+            return new Connection.Class.Message((byte)Command.userInfoRead, new[] { new byte[] { 0x4D, 0xFF, 0x00, 0x03, 0x05, 0x01, 0x54 } });
         }
     }
 
