@@ -101,11 +101,9 @@ namespace ElnoNia
                         List<MDataWithFormulaMAP> mDatas = (List<MDataWithFormulaMAP>)Result.Data;
                         if (mDatas.Count == 0 && message.Command == (byte)Enum.Command.dataReadALL)
                         {
-                            {
-                                Result.CMD = message.Command;
-                                Result.Data = new List<MData>(0);
-                                return (true, Result);
-                            }
+                            Result.CMD = message.Command;
+                            Result.Data = new List<MData>(0);
+                            return (true, Result);
                         }
                         else
                             continue;
@@ -308,7 +306,7 @@ namespace ElnoNia
                     // The buffer is cleared whether or not the first frame passed its checksum, so
                     // a bad frame is dropped.
                     messageReceiced.Clear();
-                    this.messageLength = (0);
+                    this.messageLength = 0;
 
                     // The surplus is fed in again only if it contains an 'M'; otherwise it is
                     // discarded.

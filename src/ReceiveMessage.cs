@@ -38,9 +38,8 @@ namespace ElnoNia
             switch ((Enum.Command)command.CMD)
             {
                 case Enum.Command.dataReadALL:
-                    // Record count is bytes 6 and 7, big-endian. The hex-string round trip equals
-                    // message[6] * 256 + message[7]; for example, 0x01 0x2C gives 300.
-                    int totalMeasureCount = Convert.ToInt32((message[6].ToString("X2") + message[7].ToString("X2")), 16);
+                    // Record count is bytes 6 and 7, big-endian; for example, 0x01 0x2C gives 300.
+                    int totalMeasureCount = message[6] * 256 + message[7];
                     // The packet is a 12-byte header, then 15 bytes per record, then 2 trailing
                     // bytes. Two records give 44 bytes. When the length fits neither this nor the
                     // 16-byte layout, Data is left unassigned.
@@ -126,7 +125,7 @@ namespace ElnoNia
                                 PVR_length = message[i + 11] * 256 + message[i + 12],
                                 CSBP = message[i + 13],
                                 CPP = message[i + 14],
-                                AverageCalculationWhenMeasurement = message[8] == 1 ? true : false,
+                                AverageCalculationWhenMeasurement = message[8] == 1,
                             };
                             //網口部分异常
                             if (temp.MAP > temp.Systole)
@@ -212,7 +211,7 @@ namespace ElnoNia
                                 CSBP = message[i + 13],
                                 CPP = message[i + 14],
                                 FMAP = message[i + 15],
-                                AverageCalculationWhenMeasurement = message[8] == 1 ? true : false
+                                AverageCalculationWhenMeasurement = message[8] == 1
                             };
                             //OPP與FMAP部分异常
                             if (temp.OPP > temp.Systole)
@@ -316,7 +315,7 @@ namespace ElnoNia
                     // offset, or 0 west of UTC; at UTC+8 that is 0001-01-01 08:00. Otherwise bytes
                     // 38 to 40 are the year offset from 2000, the month and the day.
                     if (message[39] == 0)
-                        userInfo.FMDate = new DateTime(Math.Max(0, TimeZoneInfo.Local.GetUtcOffset(System.DateTime.Now).Ticks));
+                        userInfo.FMDate = new DateTime(Math.Max(0, TimeZoneInfo.Local.GetUtcOffset(DateTime.Now).Ticks));
                     else
                         userInfo.FMDate = new DateTime(2000 + message[38], message[39], message[40]);
 
@@ -448,7 +447,7 @@ namespace ElnoNia
                     command.Data = remote_Measurement_Status;
                     break;
                 case Enum.Command.MeasurementResults:
-                    int History_Measurement_Times = Convert.ToInt32((message[6].ToString("X2") + message[7].ToString("X2")), 16);
+                    int History_Measurement_Times = message[6] * 256 + message[7];
                     // With recordCount fixed at 1, the loop runs exactly once, for the single record
                     // at byte 12.
                     int recordCount = 1;
@@ -522,7 +521,7 @@ namespace ElnoNia
                                 FMAP = message[i + 15],
                                 History_Measurement_Times = History_Measurement_Times,
                                 Current_Measurement_Times = Current_Measurement_Times,
-                                AverageCalculationWhenMeasurement = message[10] == 1 ? true : false,
+                                AverageCalculationWhenMeasurement = message[10] == 1,
                                 RawData = message
                             };
 
@@ -571,7 +570,7 @@ namespace ElnoNia
                                 CPP = message[i + 14],
                                 History_Measurement_Times = History_Measurement_Times,
                                 Current_Measurement_Times = Current_Measurement_Times,
-                                AverageCalculationWhenMeasurement = message[10] == 1 ? true : false,
+                                AverageCalculationWhenMeasurement = message[10] == 1,
                                 RawData = message,
                             };
                             if (MeasureResult.MAP > MeasureResult.Systole)

@@ -44,7 +44,7 @@ namespace ElnoNia.Class
             var t = new BitArray(new byte[]{ value });
             Fun_SEL_AFib = t[0];
             Fun_SEL_CBP_algo = t[1];
-            Fun_SEL_AMPM = (AMPM)(byte)(t[2] ? 1 : 0);
+            Fun_SEL_AMPM = (AMPM)(t[2] ? 1 : 0);
             Fun_SEL_CBP_CL = t[3];
             Fun_SEL_AutoTest = t[4];
             Fun_SEL_Bluetooth = t[5];
